@@ -285,6 +285,7 @@ public class OnlineServices : MonoBehaviour
 				ForceLink = true,
 				ServerAuthCode = m_AuthToken
 			}, PlayFabLinkGameServicesAccountSuccessful, PlayFabLinkGameServicesAccountFailure);
+			return;
 		}
 
 		SetIsLinkedWithGoogleOrGameCenter(false);
