@@ -146,7 +146,7 @@ namespace PlayFab
 		{
 			Call(resultCallback, errorCallback, player => new GetUserDataResult
 			{
-				Data = player.Data.Where(d => request.Keys == null || request.Keys.Contains(d.Key)).ToDictionary(d => d.Key, d => new UserDataRecord { Value = d.Value })
+				Data = player.Data.Where(d => request.Keys.Contains(d.Key)).ToDictionary(d => d.Key, d => new UserDataRecord { Value = d.Value })
 			});
 		}
 
