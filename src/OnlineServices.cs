@@ -572,7 +572,7 @@ public class OnlineServices : MonoBehaviour
 
 	static void LogError(string message)
 	{
-		if (instance != null)
+		if (instance != null && !instance.m_DebugOutput)
 			return;
 
 		Debug.LogError("[Online Services] " + message);
@@ -715,12 +715,12 @@ public class OnlineServices : MonoBehaviour
 				LogError("Call to server cloud script failed.");
 				if (resultCallback != null) {
 					resultCallback(false, "Couldn't reach game server");
-
-					int mg = PlayerPrefs.GetInt("ManifestGems", 0);
-					mg += (int)amount;
-					PlayerPrefs.SetInt("ManifestGems", mg);
-					PlayerPrefs.Save();
 				}
+
+				int mg = PlayerPrefs.GetInt("ManifestGems", 0);
+				mg += (int)amount;
+				PlayerPrefs.SetInt("ManifestGems", mg);
+				PlayerPrefs.Save();
 			});
 	}
 
