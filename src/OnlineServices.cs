@@ -1021,7 +1021,7 @@ public class OnlineServices : MonoBehaviour
 				instance.m_HasCloudSave = false;
 				Log("Got error saving game  (" + totalSaveStringLength.ToString("0") + " bytes) to PlayFab: " + error.ErrorMessage);
 				Log("File String: " + s_AssembledCloudSaveString);
-				TriggerCloudSaveCallback(false, error.ErrorMessage.ToString());
+				TriggerCloudSaveCallback(false, error.ErrorMessage);
 				s_AssembledCloudSaveString = string.Empty;
 			});
 
